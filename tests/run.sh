@@ -40,7 +40,7 @@ install() {
 }
 
 test_start() {
-    package start version.txt && echo 1.2.3 >"$pkg/version.txt"
+    package start && echo 1.2.3 >"$pkg/version.txt"
     start start
     wait_for '^v1\.2\.3$' && wait_for "^Installs to:.$install_dir" && wait_for '^Ready to install$'
 }
@@ -53,7 +53,7 @@ test_start_without_app() {
 }
 
 test_install() {
-    package install sub/data.txt tools/tool.txt README.txt register_windows_app.ps1 version.txt
+    package install sub/data.txt tools/tool.txt README.txt register_windows_app.ps1
     echo 2.0.0 >"$pkg/version.txt"
     start user
     install && there galrovan_accounting.exe && there sub/data.txt &&
