@@ -26,6 +26,7 @@ start() {
 }
 
 wait_for() { timeout 20 xdotool search --sync --name "$1" >/dev/null || { echo "  no window: $1"; return 1; }; }
+closed() { timeout 20 sh -c 'while xdotool search --name "$0" >/dev/null; do sleep 0.2; done' "$1" || { echo "  still open: $1"; return 1; }; }
 ended() { timeout 15 tail --pid="$pid" -f /dev/null || { echo "  the setup did not end"; return 1; }; }
 click() { xdotool mousemove --window "$(xdotool search --maxdepth 1 --name '^GalroVan Accounting$' | head -n 1)" "$1" "$2" click 1; sleep 0.5; }
 has() { grep -qF -- "$1" "$out" || { echo "  not in the output: $1"; return 1; }; }
@@ -75,7 +76,8 @@ test_install_error_then_cancel() {
     package error && rm "$pkg/vc_redist.x64.exe"
     start error
     wait_for 'Ready to install' && click 478 432 && wait_for '^GalroVan Accounting - Setup error$' &&
-        wait_for '^Missing vc_redist\.x64\.exe' && xdotool key Return && sleep 1 && [ ! -e "$install_dir" ] &&
+        wait_for '^Missing vc_redist\.x64\.exe' && xdotool key Return &&
+        closed '^GalroVan Accounting - Setup error$' && [ ! -e "$install_dir" ] &&
         click 368 432 && ended
 }
 
