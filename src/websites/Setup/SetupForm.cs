@@ -1,4 +1,3 @@
-#pragma warning disable CS0168
 using System;
 using System.Diagnostics;
 using System.Drawing;
