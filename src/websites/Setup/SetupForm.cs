@@ -186,7 +186,7 @@ internal sealed class SetupForm : Form
         _btnCancel.Location = new Point(368, 432);
         _btnCancel.FlatAppearance.BorderColor = Border;
         _btnCancel.FlatAppearance.BorderSize = 1;
-        _btnCancel.Click += (object param0, EventArgs param1) =>
+        _btnCancel.Click += (object sender, EventArgs e) =>
         {
             Close();
         };
@@ -194,11 +194,11 @@ internal sealed class SetupForm : Form
 
         _btnInstall = MakeButton("Install", Brand, Color.White, new Size(130, 40), new Font("Segoe UI", 10f, FontStyle.Bold));
         _btnInstall.Location = new Point(478, 432);
-        _btnInstall.MouseEnter += (object param0, EventArgs param1) =>
+        _btnInstall.MouseEnter += (object sender, EventArgs e) =>
         {
             _btnInstall.BackColor = BrandDark;
         };
-        _btnInstall.MouseLeave += (object param0, EventArgs param1) =>
+        _btnInstall.MouseLeave += (object sender, EventArgs e) =>
         {
             _btnInstall.BackColor = Brand;
         };
